@@ -21,6 +21,8 @@ namespace JalleLia
             // Handlers are attached before the core starts, so its failures are logged.
             AppDomain.CurrentDomain.UnhandledException += Dusus;
             Application.ThreadException += ArayuzDususu;
+            // Ctrl+C süreci öldürmez, kapanışı işaretler.
+            Console.CancelKeyPress += delegate(object gonderen, ConsoleCancelEventArgs e) { e.Cancel = true; _kapanis.Set(); };
 
             var cekirdek = new Cekirdek();
             // A start failure is logged and yields exit code 1.
