@@ -1041,6 +1041,10 @@ namespace JalleLia
             if (odeme == PaymentType.CreditCard)
                 return KartiBekle(yontem, kartOnce, istenen);
 
+            // Only cash has a total of its own to check; a meal, open-account or transfer payment
+            // that the device accepted is reported as added.
+            if (odeme != PaymentType.Cash) return Tamam(yontem, "Ödeme eklendi. Alınan: " + Tl(istenen));
+
             ulong nakitSonra, kartSonra;
             var okuma = TahsilatlariOku(out nakitSonra, out kartSonra);
             if (okuma != InposExtError.Ok)

@@ -120,6 +120,8 @@ namespace JalleLia
                 Tamam(Gonder("AddSale", ",\"ItemName\":\"Su\",\"UnitPrice\":500,\"DiscountAmount\":100")));
             Assert.Equal("Ödeme eklendi. Alınan: " + 10m.ToString("N2") + " TL",
                 Tamam(Gonder("OdemeEkle", ",\"PaymentType\":\"Cash\",\"PaymentAmount\":10")));
+            Assert.Equal("Ödeme eklendi. Alınan: " + 5m.ToString("N2") + " TL",
+                Tamam(Gonder("OdemeEkle", ",\"PaymentType\":\"Meal\",\"PaymentAmount\":5")));
             Assert.Equal("Satış tamamlandı, fiş basıldı.", Tamam(Gonder("SatisBitir", ",\"PaymentType\":\"Cash\"")));
 
             var ozet = Gonder("SatisOzeti")["actionResult"];
@@ -128,7 +130,7 @@ namespace JalleLia
             Assert.Equal(2900, (long)ozet["Toplam"]);
             Assert.Equal(293, (long)ozet["Kdv"]);
             Assert.Equal(0, (long)ozet["Kalan"]);
-            Assert.Equal(2900, (long)ozet["NakitOdenen"]);
+            Assert.Equal(2400, (long)ozet["NakitOdenen"]);
             Assert.Equal(0, (long)ozet["KartOdenen"]);
             Assert.Equal(2, (long)ozet["Kalem"]);
             Assert.Equal(fisNo + 1, (long)ozet["FisNo"]);

@@ -316,8 +316,9 @@ namespace Inpos
 
         private static void Ode(PaymentType tur, ulong tutar)
         {
+            // Yemek, açık hesap ve havale ödemeleri nakit ya da kart toplamına girmez.
             if (tur == PaymentType.CreditCard) _toplam.creditCardPaymentAmount += tutar;
-            else _toplam.cashPaymentAmount += tutar;
+            else if (tur == PaymentType.Cash) _toplam.cashPaymentAmount += tutar;
             _toplam.amountToPay -= Math.Min(tutar, _toplam.amountToPay);
         }
 
