@@ -21,7 +21,7 @@ namespace JalleLia
             // Handlers are attached before the core starts, so its failures are logged.
             AppDomain.CurrentDomain.UnhandledException += Dusus;
             Application.ThreadException += ArayuzDususu;
-            // Ctrl+C süreci öldürmez, kapanışı işaretler.
+            // Ctrl+C does not kill the process; it signals the shutdown so Main stops the core.
             Console.CancelKeyPress += delegate(object gonderen, ConsoleCancelEventArgs e) { e.Cancel = true; _kapanis.Set(); };
 
             var cekirdek = new Cekirdek();

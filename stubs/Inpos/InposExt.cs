@@ -83,9 +83,7 @@ namespace Inpos
         private static ulong _kartTutari;
         private static bool _kartFisiKapatir;
         private static DateTime _kartBitis;
-
-        internal static bool Kasiyer { get; private set; }
-        internal static bool TuslarKilitli { get; private set; }
+        private static bool _kasiyer;
 
         public static InposExtError Initialize(uint uygulamaNo, string seriNo, string adres, ushort port, uint zamanAsimi)
         {
@@ -118,29 +116,25 @@ namespace Inpos
         public static InposExtError Login(uint zamanAsimi)
         {
             var hata = Hazirla();
-            if (hata == InposExtError.Ok) Kasiyer = true;
+            if (hata == InposExtError.Ok) _kasiyer = true;
             return hata;
         }
 
         public static InposExtError Logout(uint zamanAsimi)
         {
             var hata = Hazirla();
-            if (hata == InposExtError.Ok) Kasiyer = false;
+            if (hata == InposExtError.Ok) _kasiyer = false;
             return hata;
         }
 
         public static InposExtError BlockEcrKeys()
         {
-            var hata = Hazirla();
-            if (hata == InposExtError.Ok) TuslarKilitli = true;
-            return hata;
+            return Hazirla();
         }
 
         public static InposExtError UnblockEcrKeys()
         {
-            var hata = Hazirla();
-            if (hata == InposExtError.Ok) TuslarKilitli = false;
-            return hata;
+            return Hazirla();
         }
 
         public static InposExtError EcrState(uint zamanAsimi, out InposEcrState ecr)
@@ -190,7 +184,7 @@ namespace Inpos
             var hata = Hazirla();
             if (hata != InposExtError.Ok) return hata;
             if (_ecr == InposEcrState.Sale) return Hatali(InposExtError.InvalidData, "Açık fiş var.");
-            if (!Kasiyer) return Hatali(InposExtError.InvalidData, "Kasiyer girişi yapılmamış.");
+            if (!_kasiyer) return Hatali(InposExtError.InvalidData, "Kasiyer girişi yapılmamış.");
             _toplam = new InposEcrSaleTotals();
             _ecr = InposEcrState.Sale;
             _satis = InposEcrSaleState.Sale;
