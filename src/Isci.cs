@@ -74,8 +74,7 @@ namespace JalleLia
 
                 // Waits up to 15 s. The second check catches the case where the event was set by a
                 // failing thread rather than by Load.
-                bool hazir = _hazir.WaitOne(15000);
-                if (!hazir || !Calisiyor)
+                if (!_hazir.WaitOne(15000) || !Calisiyor)
                 {
                     _isParcacigi = null;
                     throw new InvalidOperationException("SDK iş parçacığı açılamadı." + (_dusmeNedeni != null ? " " + _dusmeNedeni : ""));
@@ -88,7 +87,7 @@ namespace JalleLia
             try
             {
                 _kok = new Kok();
-                _kok.Load += delegate(object param0, EventArgs param1) { _hazir.Set(); };
+                _kok.Load += delegate(object gonderen, EventArgs e) { _hazir.Set(); };
                 Application.Run(_kok);
             }
             catch (Exception ex)
@@ -103,7 +102,7 @@ namespace JalleLia
             }
         }
 
-        public object Calistir(Delegate is_, params object[] parametreler)
+        public object Calistir(Delegate islem, params object[] parametreler)
         {
             Kok kok = _kok;
             if (!Calisiyor || kok == null)
@@ -112,11 +111,11 @@ namespace JalleLia
             }
             // Runs the delegate on the SDK thread and returns its result. An exception thrown
             // there is rethrown to the caller.
-            return kok.Invoke(is_, parametreler);
+            return kok.Invoke(islem, parametreler);
         }
 
         // Hedefin kuyruğuna at, dönüşü bekleme (BeginInvoke).
-        public void Kuyrukla(Delegate is_, params object[] parametreler)
+        public void Kuyrukla(Delegate islem, params object[] parametreler)
         {
             Kok kok = _kok;
             if (!Calisiyor || kok == null)
@@ -127,7 +126,7 @@ namespace JalleLia
             }
             try
             {
-                kok.BeginInvoke(is_, parametreler);
+                kok.BeginInvoke(islem, parametreler);
             }
             catch
             {
