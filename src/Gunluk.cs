@@ -71,8 +71,7 @@ namespace JalleLia
                 return _yol;
             }
 
-            string[] adaylar = Adaylar();
-            foreach (string aday in adaylar)
+            foreach (string aday in Adaylar())
             {
                 // Adaylar leaves a candidate empty when it could not be built, and such candidates
                 // are skipped.
@@ -89,9 +88,8 @@ namespace JalleLia
                     }
                     // Opening in Append mode both proves the location is writable and creates the
                     // file if it is absent. Its Length seeds the size counter.
-                    FileStream denetim = new FileStream(aday, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
-                    try { _boy = denetim.Length; }
-                    finally { denetim.Dispose(); }
+                    using (var denetim = new FileStream(aday, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
+                        _boy = denetim.Length;
                     _yol = aday;
                     return _yol;
                 }
@@ -111,19 +109,19 @@ namespace JalleLia
         {
             // Each candidate is built in its own try, so one failing folder lookup still leaves
             // the others usable.
-            string pompaKlasoru = "";
+            string programKlasoru = "";
             try
             {
-                pompaKlasoru = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), Dosya);
+                programKlasoru = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), Dosya);
             }
             catch
             {
             }
 
-            string uygulamaKlasoru = "";
+            string veriKlasoru = "";
             try
             {
-                uygulamaKlasoru = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Klasor), Dosya);
+                veriKlasoru = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Klasor), Dosya);
             }
             catch
             {
@@ -138,19 +136,13 @@ namespace JalleLia
             {
             }
 
-            string[] adaylar = new string[3];
-            adaylar[0] = pompaKlasoru;
-            adaylar[1] = uygulamaKlasoru;
-            adaylar[2] = yerelKlasor;
-            return adaylar;
+            return new[] { programKlasoru, veriKlasoru, yerelKlasor };
         }
 
         private static void Ekle(GunlukTuru tur, string metin)
         {
-            try
+            lock (_kilit)
             {
-                System.Threading.Monitor.Enter(_kilit);
-
                 string yol = YoluCoz();
                 if (yol.Length == 0)
                 {
@@ -174,10 +166,6 @@ namespace JalleLia
                 catch
                 {
                 }
-            }
-            finally
-            {
-                System.Threading.Monitor.Exit(_kilit);
             }
         }
 
