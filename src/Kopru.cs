@@ -984,7 +984,7 @@ namespace JalleLia
         {
             // Each missing field gets a default: item name Urun, price 0, multiplier 1000, no
             // discount, section 1 and unit 0.
-            var sonraki = new InposEcrSaleItem
+            var kalem = new InposEcrSaleItem
             {
                 name = (string)j["ItemName"] ?? "Urun",
                 unitPrice = (ulong)(j["UnitPrice"] != null ? j["UnitPrice"].Value<long>() : 0L),
@@ -998,7 +998,7 @@ namespace JalleLia
             var toplam = new InposEcrSaleTotals();
             // The SDK fills the running receipt totals, and on success the reply reports them as
             // raw numbers, not formatted through Tl.
-            var sonuc = Inpos.InposExt.AddSaleItem(_zamanAsimi, ref sonraki, ref toplam);
+            var sonuc = Inpos.InposExt.AddSaleItem(_zamanAsimi, ref kalem, ref toplam);
             if (sonuc != InposExtError.Ok) return Denetle(yontem, sonuc, "");
 
             return Tamam(yontem, "Satış kalem(ler)i eklendi. Toplam: " + toplam.totalAmount
@@ -1216,11 +1216,11 @@ namespace JalleLia
 
             while (DateTime.UtcNow < bitis)
             {
-                InposEcrState ovc;
+                InposEcrState ecr;
                 InposEcrSaleState satis;
                 // A failed state read does not end the wait; the loop sleeps and tries again until
                 // the deadline.
-                var hata = Inpos.InposExt.EcrSaleState(_yoklamaZamanAsimi, out ovc, out satis);
+                var hata = Inpos.InposExt.EcrSaleState(_yoklamaZamanAsimi, out ecr, out satis);
                 if (hata == InposExtError.Ok)
                 {
                     if (satis == InposEcrSaleState.PayBegin)
@@ -1228,12 +1228,12 @@ namespace JalleLia
 
                     // A pending card refund is checked first because it means the sale was
                     // cancelled after the card was charged.
-                    if (ovc == InposEcrState.CardRefundWait)
+                    if (ecr == InposEcrState.CardRefundWait)
                         return Hata(yontem, "Satış iptal edildi; cihaz kart ödemesini geri almak için kartın yeniden okutulmasını bekliyor.", InposExtError.Ok);
 
                     // An ended or idle register, or a Receipt sale state, means the receipt was
                     // printed.
-                    if (ovc == InposEcrState.SaleEnded || ovc == InposEcrState.Idle)
+                    if (ecr == InposEcrState.SaleEnded || ecr == InposEcrState.Idle)
                         return Tamam(yontem, "Satış tamamlandı, fiş basıldı.");
 
                     if (satis == InposEcrSaleState.Receipt)
@@ -1241,20 +1241,20 @@ namespace JalleLia
 
                     // States that need the operator end the wait at once with an instruction,
                     // instead of waiting for the deadline.
-                    var panodaninAciklamasi = MudahaleMesaji(satis);
-                    if (panodaninAciklamasi != null)
+                    var aciklama = MudahaleMesaji(satis);
+                    if (aciklama != null)
                     {
-                        Gunluk.Hata("Satış cihazda bekliyor · ecr: " + ovc + " satış: " + satis);
-                        return Hata(yontem, panodaninAciklamasi, InposExtError.Ok);
+                        Gunluk.Hata("Satış cihazda bekliyor · ecr: " + ecr + " satış: " + satis);
+                        return Hata(yontem, aciklama, InposExtError.Ok);
                     }
 
                     // Back on the sale screen with no open payment means the card step did not
                     // complete, but only after PayBegin was seen or the 8-second mark has passed.
-                    bool satisEkraninda = ovc == InposEcrState.Sale
+                    bool satisEkraninda = ecr == InposEcrState.Sale
                         && (satis == InposEcrSaleState.Sale || satis == InposEcrSaleState.None);
                     if (satisEkraninda && (payBeginGordu || DateTime.UtcNow > ekranSiniri))
                     {
-                        Gunluk.Hata("Satış tamamlanmadı · ecr: " + ovc + " satış: " + satis + " kart ekranı görüldü: " + payBeginGordu);
+                        Gunluk.Hata("Satış tamamlanmadı · ecr: " + ecr + " satış: " + satis + " kart ekranı görüldü: " + payBeginGordu);
                         return Hata(yontem, "Kart ödemesi alınmadı, fiş basılmadı. Cihaz satış ekranında bekliyor.", InposExtError.Ok);
                     }
                 }
