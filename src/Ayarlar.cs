@@ -16,7 +16,7 @@ namespace JalleLia
         {
             try
             {
-                var deger = System.Configuration.ConfigurationManager.AppSettings[ad];
+                var deger = ConfigurationManager.AppSettings[ad];
                 return string.IsNullOrEmpty(deger) ? varsayilan : deger;
             }
             catch { return varsayilan; }
